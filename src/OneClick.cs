@@ -23,7 +23,7 @@ using System.Web.Script.Serialization;
 using System.Linq;
 
 internal static class OneClick {
- const string PayloadHash="d9d372064e3d5ed469f31fb12548acfc186d6e2176b9c4a65d3a22c4c1b0e8e9";
+ const string PayloadHash="55ba2ad3189fe647278d0295c44bc717aa4bbd6c451485b29894c243568c8f76";
  /// <summary>
  /// Turning these switches off lets System.IO accept the \\?\ prefixed paths that LongPath builds,
  /// so deep install trees are not cut off by the classic path length limit.
