@@ -30,10 +30,11 @@ internal static class OneClick {
  /// </summary>
  static OneClick(){ AppContext.SetSwitch("Switch.System.IO.UseLegacyPathHandling",false); AppContext.SetSwitch("Switch.System.IO.BlockLongPaths",false); }
  /// <summary>
- /// LongPath and ShellPath undo each other: C:\A becomes \\?\C:\A and back. Paths leaving Install
- /// are stripped with ShellPath before reaching the shortcut, the registry or Process.Start.
+ /// Where the separator is '\', LongPath and ShellPath undo each other: C:\A becomes \\?\C:\A and
+ /// back. Elsewhere the prefix does not exist, and LongPath leaves the path as it is. Paths leaving
+ /// Install are stripped with ShellPath before reaching the shortcut, the registry or Process.Start.
  /// </summary>
- static string LongPath(string p){return p.StartsWith(@"\\?\")?p:@"\\?\"+p;}
+ static string LongPath(string p){return Path.DirectorySeparatorChar!='\\'||p.StartsWith(@"\\?\")?p:@"\\?\"+p;}
  static string ShellPath(string p){return p.StartsWith(@"\\?\")?p.Substring(4):p;}
  static Stream Resource(string name){var s=Assembly.GetExecutingAssembly().GetManifestResourceStream(name); if(s==null) throw new Exception("Thiếu dữ liệu bộ cài."); return s;}
  /// <summary>
