@@ -73,7 +73,9 @@ internal static class OneClick {
  /// to 100.
  /// </summary>
  public static string Install(string managed,string desktop,Action<int> progress){
-  managed=Path.GetFullPath(managed);
+  // Combining with "." drops a trailing separator, so the parent check before the stage is
+  // deleted still matches managed.
+  managed=Path.GetFullPath(Path.Combine(managed,"."));
   Directory.CreateDirectory(managed);
   var root=new DirectoryInfo(managed);
   // A junction or symlink as the install root would redirect every later write, so it is refused
