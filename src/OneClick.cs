@@ -239,8 +239,8 @@ static partial class DesktopShortcut{
   string link=Path.Combine(desktop,"SYVOTIA.lnk");
   object com=new ShellLink();
   try{
-  IShellLinkW link2=(IShellLinkW)com;
-  link2.SetPath(target);link2.SetWorkingDirectory(root);link2.SetArguments("");link2.SetIconLocation(target,0);link2.SetDescription("SYVOTIA — SMS / OTP");link2.SetShowCmd(1);
+  IShellLinkW shellLink=(IShellLinkW)com;
+  shellLink.SetPath(target);shellLink.SetWorkingDirectory(root);shellLink.SetArguments("");shellLink.SetIconLocation(target,0);shellLink.SetDescription("SYVOTIA — SMS / OTP");shellLink.SetShowCmd(1);
   ((IPersistFile)com).Save(link,true);
   // The file's presence is checked after Save to confirm the shortcut was actually written.
   if(!File.Exists(link))throw new Exception("Chưa tạo được biểu tượng SYVOTIA trên Desktop.");
