@@ -192,7 +192,7 @@ sealed class InstallForm:Form{
   var running=new[]{"APIGSM","SYVOTIA"}.Any(name=>Process.GetProcessesByName(name).Any(p=>p.SessionId==Process.GetCurrentProcess().SessionId));
   if(running){status.Text="Đóng ứng dụng modem đang chạy rồi bấm Cập nhật.";return;}
   install.Enabled=false;status.Text="Đang cài đặt và xác minh các tệp...";
-  var root=System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"SYVOTIA");
+  var root=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"SYVOTIA");
   var worker=new System.ComponentModel.BackgroundWorker{WorkerReportsProgress=true};
   // Runs on a worker thread. ReportProgress raises ProgressChanged on the UI thread, where the bar
   // is updated.
@@ -207,7 +207,7 @@ sealed class InstallForm:Form{
  /// <summary>
  /// A launch failure only updates the status text, because the install itself already succeeded.
  /// </summary>
- void OpenApp(){try{Process.Start(new ProcessStartInfo(System.IO.Path.Combine(installedRoot,"SYVOTIA.exe")){UseShellExecute=true,WorkingDirectory=installedRoot});}catch(Exception e){status.Text="Mở SYVOTIA từ Desktop. "+e.Message;}}
+ void OpenApp(){try{Process.Start(new ProcessStartInfo(Path.Combine(installedRoot,"SYVOTIA.exe")){UseShellExecute=true,WorkingDirectory=installedRoot});}catch(Exception e){status.Text="Mở SYVOTIA từ Desktop. "+e.Message;}}
 }
 static partial class DesktopShortcut{
  /// <summary>
