@@ -138,7 +138,7 @@ internal static class OneClick {
    // Confirms stage and target are still direct children of managed before the rename.
    if(stage!=SafeChild(managed,Path.GetFileName(stage))||target!=SafeChild(managed,Path.GetFileName(target))||(new DirectoryInfo(stage).Attributes&FileAttributes.ReparsePoint)!=0)throw new Exception("Đường dẫn cài đặt không an toàn.");
    Directory.Move(stage,target);
-  }finally{ var current=new DirectoryInfo(stage); if(Directory.Exists(stage)&&(current.Attributes&FileAttributes.ReparsePoint)==0&&Directory.GetParent(ShellPath(stage)).FullName.Equals(managed,StringComparison.OrdinalIgnoreCase)&&Path.GetFileName(stage).StartsWith("stage-")) Directory.Delete(stage,true); }
+  }finally{ if(Directory.Exists(stage)&&(new DirectoryInfo(stage).Attributes&FileAttributes.ReparsePoint)==0&&Directory.GetParent(ShellPath(stage)).FullName.Equals(managed,StringComparison.OrdinalIgnoreCase)&&Path.GetFileName(stage).StartsWith("stage-")) Directory.Delete(stage,true); }
   // Target may be a repair folder, and the shortcut and autostart entry then point there.
   DesktopShortcut.Create(ShellPath(target),desktop);if(desktop==null)Startup.MigrateEnabledStartup(ShellPath(target));
   if(progress!=null)progress(100);
